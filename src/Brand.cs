@@ -331,7 +331,7 @@ namespace SolvaTor {
         /// Returns a new Font on every call, and the caller owns it. The size is in points, so
         /// Windows Forms already scales it for DPI and it must not be passed through S.
         /// </summary>
-        public static Font UI(float pt, bool bold) {
+        public static Font UI(float pt, bool bold = false) {
             return new Font("Segoe UI", pt, bold ? FontStyle.Bold : FontStyle.Regular);
         }
 

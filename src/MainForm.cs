@@ -358,6 +358,7 @@ namespace SolvaTor {
             bBook.Click += delegate { OpenAddressBook(); };
             tip.SetToolTip(bBook, "Adres defteri");
             tip.SetToolTip(txtTarget, "Hedef ID veya IP[:port]");
+            Row(view, "Relay sunucu", txtRelay);
             Row(view, "Hedef ID", WithButtons(txtTarget, new Button[]{bPaste, bBook}, new float[]{15f, 15f}));
             txtTPw = Field(""); txtTPw.UseSystemPasswordChar = true;
             Button bPastePw = Brand.MakeMiniButton('\uE77F', "Yapıştır");
@@ -609,7 +610,7 @@ namespace SolvaTor {
         /// A null label makes the control span both columns; a control still on the default anchor
         /// is stretched to the cell width.
         /// </summary>
-        private static void Row(TableLayoutPanel t, string label, Control c) {
+        internal static void Row(TableLayoutPanel t, string label, Control c) {
             int r = t.RowCount++;
             t.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             if (label != null) {
@@ -626,7 +627,7 @@ namespace SolvaTor {
             }
         }
 
-        private static TextBox Field(string text) {
+        internal static TextBox Field(string text) {
             return new TextBox {
                 Text = text, BorderStyle = BorderStyle.FixedSingle,
                 Font = Brand.UI(10f),
@@ -694,7 +695,7 @@ namespace SolvaTor {
             } catch { return "?"; }
         }
 
-        private static string RandomDigits(int n) {
+        internal static string RandomDigits(int n) {
             System.Security.Cryptography.RandomNumberGenerator rng = new System.Security.Cryptography.RNGCryptoServiceProvider();
             byte[] b = new byte[1];
             StringBuilder sb = new StringBuilder();
@@ -1098,7 +1099,7 @@ namespace SolvaTor {
                 try {
                     if (t == 2 && !viewOnly) ApplyMouse(p);
                     else if (t == 3 && !viewOnly) ApplyKey(p);
-                    else if (t == 8 && p.Length > 0) hv.Quality = Math.Max(10, Math.Min(95, p[0]));
+                    else if (t == 8 && p.Length > 0) hv.Quality = Math.Max(10, Math.Min(95, (int)p[0]));
                     else if (t == 10) hv.NeedsFull = true;
                     else if (t == 16 && !viewOnly && p != null && p.Length >= 8) {
                         // Width and height come from bytes 0-3 and 4-7 in machine byte order;

@@ -78,7 +78,7 @@ namespace SolvaTor
             var ns = new byte[16];
             rng.GetBytes(salt);
             rng.GetBytes(ns);
-            s.Write(Magic, 0, 4);
+            s.Write(Magic, 0, Magic.Length);
             s.Write(salt, 0, 16);
             s.Write(ns, 0, 16);
             s.Flush();
@@ -109,7 +109,7 @@ namespace SolvaTor
         // Izleyici tarafi: onay gonderir ve hostun cevabini dogrular.
         public bool ViewerHandshake(string password)
         {
-            if (!Eq(ReadN(4), Magic)) return false;
+            if (!Eq(ReadN(Magic.Length), Magic)) return false;
             byte[] salt = ReadN(16);
             byte[] ns = ReadN(16);
             Derive(password, salt);

@@ -77,8 +77,8 @@ namespace SolvaTor
 
     static class License
     {
-        // Central license server.
-        public const string ApiUrl = "https://license.example/api.php";
+        // Central license server; the SOLVATOR_LICENSE_API environment setting points elsewhere.
+        public static string ApiUrl { get { return Environment.GetEnvironmentVariable("SOLVATOR_LICENSE_API") ?? "https://license.example/api.php"; } }
         public const string ApiKey = "YOUR_API_KEY";
         public const int TrialDays = 30;
         public const int ReverifyMinutes = 30; // periodic re-check of a saved license
@@ -115,7 +115,7 @@ namespace SolvaTor
         public static bool IsRegistered { get { var d = Current; return d != null && d.IsValid; } }
 
         // ---- DPAPI (machine scope; works from a LocalSystem service) ---- //
-        static string Enc(string s)
+        internal static string Enc(string s)
         {
             try
             {
@@ -127,7 +127,7 @@ namespace SolvaTor
             }
             catch { return null; }
         }
-        static string Dec(string s)
+        internal static string Dec(string s)
         {
             try
             {

@@ -1,0 +1,42 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+namespace SolvaTor.Tests
+{
+    public class RelayTests
+    {
+        [Fact]
+        public void PairsViewerWithWaitingHost()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            new Thread(() => Relay.Run(port)) { IsBackground = true }.Start();
+            Thread.Sleep(300);
+
+            var host = Net.Connect("127.0.0.1:" + port, 7771);
+            Net.WriteLine(host.GetStream(), "HOST 272754307");
+            TcpClient viewer = null;
+            string answer = null;
+            for (int i = 0; i < 20 && answer != "OK"; i++)
+            {
+                Thread.Sleep(100);
+                viewer = Net.Connect("127.0.0.1", port);
+                Net.WriteLine(viewer.GetStream(), "VIEW 272754307");
+                answer = Net.ReadLine(viewer.GetStream());
+            }
+            Assert.Equal("OK", answer);
+            Assert.Equal("GO", Net.ReadLine(host.GetStream()));
+            Net.WriteLine(viewer.GetStream(), "merhaba");
+            Assert.Equal("merhaba", Net.ReadLine(host.GetStream()));
+
+            var stranger = Net.Connect("127.0.0.1", port);
+            Net.WriteLine(stranger.GetStream(), "VIEW 999999999");
+            Assert.Equal("NO", Net.ReadLine(stranger.GetStream()));
+        }
+    }
+}
