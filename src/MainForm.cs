@@ -269,6 +269,8 @@ namespace SolvaTor {
             lblLocal.MaximumSize = new Size(Brand.S(190), 0);
             Row(host, "Yerel IP", lblLocal);
             txtRelay = Field("relay.example:7771");
+            // Relay slots read relayAddr on every dial, so an edited address is used from the next one.
+            txtRelay.TextChanged += delegate { relayAddr = txtRelay.Text.Trim(); };
 
             txtId = Field(FormatId(LoadId())); txtId.ReadOnly = true; txtId.BackColor = Color.White;
             Button bCopyId = Brand.MakeMiniButton('\uE8C8', "Kopyala");

@@ -9,6 +9,8 @@
 #include <pthread.h>
 #include <stdint.h>
 #include <string.h>
+#include <time.h>
+#include <unistd.h>
 
 typedef struct { int32_t dx, dy; uint32_t data, flags, time; void *extra; } MOUSEINPUT;
 typedef struct { uint32_t type; MOUSEINPUT mi; } INPUT;
@@ -169,11 +171,21 @@ uint32_t MapVirtualKeyA(uint32_t code, uint32_t type) {
   return kc > 8 ? kc - 8u : 0;
 }
 
-/* Flag 2 is key-up; the virtual key decides the X key, the scan code is not needed. */
+/* Flag 2 is key-up; the virtual key decides the X key, the scan code is not needed. Key events go
+ * out at least 20 ms apart: X clients read a press and release in the same instant as repeats. */
 void keybd_event(unsigned char vk, unsigned char scan, uint32_t flags, void *extra) {
+  static struct timespec last;
+  struct timespec now;
   KeySym ks = keysym(vk);
   pthread_mutex_lock(&mu);
   KeyCode kc = ks != NoSymbol && X() ? XKeysymToKeycode(dpy, ks) : 0;
-  if (kc) { XTestFakeKeyEvent(dpy, kc, !(flags & 2), CurrentTime); XFlush(dpy); }
+  if (kc) {
+    clock_gettime(CLOCK_MONOTONIC, &now);
+    long gap = (now.tv_sec - last.tv_sec) * 1000000L + (now.tv_nsec - last.tv_nsec) / 1000;
+    if (gap >= 0 && gap < 20000) usleep(20000 - gap);
+    XTestFakeKeyEvent(dpy, kc, !(flags & 2), CurrentTime);
+    XFlush(dpy);
+    clock_gettime(CLOCK_MONOTONIC, &last);
+  }
   pthread_mutex_unlock(&mu);
 }

@@ -1,6 +1,4 @@
 using System;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using Xunit;
 
@@ -11,10 +9,7 @@ namespace SolvaTor.Tests
         [Fact]
         public void ActivateIsRefusedByTheServerAndNothingIsSaved()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = SessionTests.FreePort();
             var server = Stubs.LicenseServer.Start(port);
             Environment.SetEnvironmentVariable("SOLVATOR_LICENSE_API", "http://127.0.0.1:" + port + "/api.php");
             try

@@ -1,5 +1,4 @@
 using System;
-using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Xunit;
@@ -11,10 +10,7 @@ namespace SolvaTor.Tests
         [Fact]
         public void PairsViewerWithWaitingHost()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = SessionTests.FreePort();
             new Thread(() => Relay.Run(port)) { IsBackground = true }.Start();
             Thread.Sleep(300);
 

@@ -12,6 +12,15 @@ namespace SolvaTor.Tests
     // A host and a viewer joined over loopback the way MainForm.HandleIncoming and ConnectWorker join them.
     public class SessionTests
     {
+        internal static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
         internal static (TcpClient host, TcpClient viewer) Pair()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
@@ -92,6 +101,9 @@ namespace SolvaTor.Tests
         [Fact]
         public void UnattendedPasswordOnlyWhileEnabled()
         {
+            Settings.LoadUnattended();
+            string oldPw = Settings.UnattendedPw;
+            bool oldOn = Settings.UnattendedEnabled;
             Assert.True(Settings.SetUnattended("sabit123", true));
             Settings.UnattendedEnabled = false; Settings.UnattendedPw = null;
             Settings.LoadUnattended();
@@ -103,6 +115,7 @@ namespace SolvaTor.Tests
             list = new[] { "111111", Settings.UnattendedEnabled ? Settings.UnattendedPw : null };
             Assert.Equal(-1, Handshake(list, "sabit123", (ch, m) => { }, out v));
             Assert.Equal("sabit123", Settings.UnattendedPw);
+            if (oldPw != null) Settings.SetUnattended(oldPw, oldOn);
         }
 
         // Flips the last byte of the first long read, which is a frame's body.
