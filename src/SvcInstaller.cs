@@ -60,17 +60,17 @@ namespace SolvaTor
         {
             if (IsInstalled()) throw new Exception("solvaTor hizmeti zaten kurulu.");
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "solvaTor");
-            string exe = Path.Combine(dir, "solvaTor.exe");
+            string exe = Path.GetFullPath(Path.Combine(dir, "solvaTor.exe"));
             string self = Assembly.GetExecutingAssembly().Location;
             Directory.CreateDirectory(dir);
-            if (!string.Equals(Path.GetFullPath(self), Path.GetFullPath(exe), StringComparison.OrdinalIgnoreCase)) File.Copy(self, exe, true);
+            if (!string.Equals(Path.GetFullPath(self), exe, StringComparison.OrdinalIgnoreCase)) File.Copy(self, exe, true);
 
             IntPtr scm = OpenSCManager(null, null, SC_MANAGER_ALL_ACCESS);
             if (scm == IntPtr.Zero) throw new Exception(Err("Hizmet yöneticisi açılamadı (yönetici izni gerekir)"));
             try
             {
                 IntPtr svc = CreateService(scm, AgentService.Name, "solvaTor", SERVICE_ALL_ACCESS, SERVICE_WIN32_OWN_PROCESS,
-                    SERVICE_AUTO_START, SERVICE_ERROR_NORMAL, "\"" + Path.GetFullPath(exe) + "\" --service", null, IntPtr.Zero, null, null, null);
+                    SERVICE_AUTO_START, SERVICE_ERROR_NORMAL, "\"" + exe + "\" --service", null, IntPtr.Zero, null, null, null);
                 if (svc == IntPtr.Zero) throw new Exception(Err("Hizmet kaydedilemedi"));
                 try
                 {

@@ -1,3 +1,4 @@
+// Stand-in for the licence server (the maker's, which can't be reached from here); it refuses every request.
 using System;
 using System.Collections.Generic;
 using System.IO;
