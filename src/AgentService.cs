@@ -17,7 +17,7 @@ namespace SolvaTor
     internal sealed class AgentService : ServiceBase
     {
         public const string Name = "solvaTorSvc";
-        internal static readonly string Dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "solvaTor");
+        internal static readonly string Dir = License.Dir;
         internal static readonly string LogPath = Path.Combine(Dir, "service.log");
         private static readonly object logLock = new object();
 

@@ -9,7 +9,7 @@ namespace SolvaTor
     /// </summary>
     internal static class Settings
     {
-        static readonly string Dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "solvaTor");
+        static readonly string Dir = License.Dir;
         static readonly string IdPath = Path.Combine(Dir, "id.txt");
         static readonly string UnattPath = Path.Combine(Dir, "unattended.dat");
 

@@ -84,7 +84,7 @@ namespace SolvaTor
         public const int ReverifyMinutes = 30; // periodic re-check of a saved license
         const string RegPath = @"Software\solvaTor";
 
-        static readonly string Dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "solvaTor");
+        internal static readonly string Dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "solvaTor");
         static readonly string LicPath = Path.Combine(Dir, "license.dat");
         static readonly string TrialPath = Path.Combine(Dir, "trial.dat");
         static readonly string LimitPath = Path.Combine(Dir, "limit.dat"); // restricted relay window start
