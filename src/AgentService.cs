@@ -209,13 +209,8 @@ namespace SolvaTor
 
         public static void Write(bool connected)
         {
-            try
-            {
-                Directory.CreateDirectory(AgentService.Dir);
-                int s = Session();
-                File.WriteAllText(PathFor(s), Process.GetCurrentProcess().Id + "|" + s + "|" + (connected ? "1" : "0") + "|" + DateTime.UtcNow.ToString("o"));
-            }
-            catch { }
+            int s = Session();
+            License.WriteAll(PathFor(s), Process.GetCurrentProcess().Id + "|" + s + "|" + (connected ? "1" : "0") + "|" + DateTime.UtcNow.ToString("o"));
         }
 
         public static void Delete()
@@ -226,12 +221,8 @@ namespace SolvaTor
         // This session's record split into its fields, or null.
         internal static string[] Read()
         {
-            try
-            {
-                string p = PathFor(Session());
-                return File.Exists(p) ? File.ReadAllText(p).Trim().Split('|') : null;
-            }
-            catch { return null; }
+            string r = License.TryRead(PathFor(Session()));
+            return r == null ? null : r.Split('|');
         }
     }
 }

@@ -24,12 +24,8 @@ namespace SolvaTor
         /// </summary>
         public static string LoadId()
         {
-            try
-            {
-                string id = File.Exists(IdPath) ? File.ReadAllText(IdPath).Trim() : "";
-                if (id.Length == 9 && ulong.TryParse(id, System.Globalization.NumberStyles.None, null, out ulong digits)) return id;
-            }
-            catch { }
+            string id = License.TryRead(IdPath) ?? "";
+            if (id.Length == 9 && ulong.TryParse(id, System.Globalization.NumberStyles.None, null, out ulong digits)) return id;
             string n = MainForm.RandomDigits(9);
             SaveId(n);
             return n;
@@ -37,14 +33,14 @@ namespace SolvaTor
 
         public static void SaveId(string id)
         {
-            try { Directory.CreateDirectory(Dir); File.WriteAllText(IdPath, id); } catch { }
+            License.WriteAll(IdPath, id);
         }
 
         // Record: "1" or "0", a newline, then the password; the whole record protected.
         public static void LoadUnattended()
         {
-            string d = null;
-            try { if (File.Exists(UnattPath)) d = License.Dec(File.ReadAllText(UnattPath).Trim()); } catch { }
+            string raw = License.TryRead(UnattPath);
+            string d = raw == null ? null : License.Dec(raw);
             int nl = d == null ? -1 : d.IndexOf('\n');
             UnattendedPw = nl >= 0 && nl + 1 < d.Length ? d.Substring(nl + 1) : null;
             UnattendedEnabled = nl == 1 && d[0] == '1' && UnattendedPw != null;

@@ -138,13 +138,13 @@ namespace SolvaTor
         }
 
         // Writes the .dat, creating the folder as needed.
-        static void WriteAll(string path, string text)
+        internal static void WriteAll(string path, string text)
         {
             // Write failures are swallowed. A location that cannot be written simply keeps its old
             // content.
             try { Directory.CreateDirectory(Path.GetDirectoryName(path)); File.WriteAllText(path, text, Encoding.UTF8); } catch { }
         }
-        static string TryRead(string path)
+        internal static string TryRead(string path)
         {
             try { if (File.Exists(path)) return File.ReadAllText(path).Trim(); } catch { }
             return null;
