@@ -1147,7 +1147,7 @@ namespace SolvaTor {
         private void ChangeRemoteResolution(Peer peer, int w, int h) {
             if (!sharing) return;
             string err = Display.Apply(w, h);
-            resApplied = err == null && w > 0 && h > 0;
+            if (err == null) resApplied = w > 0 && h > 0;
             // If the viewer left or sharing stopped during the switch, the mode is undone at once.
             if (!peer.Alive || !sharing) { Display.Restore(); resApplied = false; }
             forceFull = true;
