@@ -408,7 +408,9 @@ namespace SolvaTor {
         /// </summary>
         public static void SetButton(Button b, string text, char glyph) {
             b.Text = text;
+            Image old = b.Image;
             b.Image = Glyph(glyph, Color.White, S(18));
+            if (old != null) old.Dispose();
             Restyle(b);
         }
 

@@ -36,7 +36,8 @@ namespace SolvaTor {
             int W = a.Width, H = a.Height;
             var rect = new Rectangle(0, 0, W, H);
             var da = a.LockBits(rect, ImageLockMode.ReadOnly, a.PixelFormat);
-            var db = b.LockBits(rect, ImageLockMode.ReadOnly, b.PixelFormat);
+            BitmapData db;
+            try { db = b.LockBits(rect, ImageLockMode.ReadOnly, b.PixelFormat); } catch { a.UnlockBits(da); throw; }
             int minX = int.MaxValue, minY = int.MaxValue, maxX = -1, maxY = -1;
             try {
                 const int BS = 64;

@@ -1198,7 +1198,7 @@ namespace SolvaTor {
             try {
                 desktopHwnd = Native.GetDesktopWindow();
 
-                while (broadcastRunning && ViewerCount > 0) {
+                while (broadcastRunning && broadcastThread == Thread.CurrentThread && ViewerCount > 0) {
                     Stopwatch sw = Stopwatch.StartNew();
                     Bitmap cur = null;
                     HostViewer[] liste = ViewerSnapshot();
@@ -1350,10 +1350,11 @@ namespace SolvaTor {
                 if (prev != null) { prev.Dispose(); prev = null; }
                 if (lastGood != null) { lastGood.Dispose(); lastGood = null; }
                 // ViewerEkle may have seen broadcastRunning still true and skipped starting, so
-                // this thread starts a fresh loop itself when viewers remain.
-                StopBroadcast();
+                // this thread starts a fresh loop itself when viewers remain. A loop that a newer
+                // one has replaced leaves both to it.
+                if (broadcastThread == Thread.CurrentThread) StopBroadcast();
                 // Bu arada yeni izleyici eklendiyse yayını yeniden başlat.
-                if (sharing && ViewerCount > 0) StartBroadcast();
+                if (broadcastThread == Thread.CurrentThread && sharing && ViewerCount > 0) StartBroadcast();
             }
         }
 

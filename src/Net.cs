@@ -24,9 +24,9 @@ namespace SolvaTor
             }
             var cli = new TcpClient();
             cli.NoDelay = true;
-            var ar = cli.BeginConnect(host, port, null, null);
             try
             {
+                var ar = cli.BeginConnect(host, port, null, null);
                 // At most 8 s; on timeout the socket is closed and an exception is thrown.
                 if (!ar.AsyncWaitHandle.WaitOne(8000))
                 {

@@ -48,9 +48,16 @@ namespace SolvaTor {
                     lock (waiting) {
                         List<TcpClient> lst;
                         if (!waiting.TryGetValue(id, out lst)) { lst = new List<TcpClient>(); waiting[id] = lst; }
-                        // Dead hosts are pruned only here and when a viewer looks up this ID.
+                        // Dead hosts are pruned here and when a viewer looks up this ID; the other
+                        // IDs are swept only when the directory reaches its cap.
                         for (int i = lst.Count - 1; i >= 0; i--) if (!IsAlive(lst[i])) { Kill(lst[i]); lst.RemoveAt(i); }   // drop dead connections
                         if (lst.Count >= MaxSlotsPerId) { Net.WriteLine(s, "FULL"); Kill(c); return; }   // too many waiting for this ID
+                        if (waiting.Count > 5000)
+                            foreach (var k in new List<string>(waiting.Keys)) {
+                                var l = waiting[k];
+                                for (int i = l.Count - 1; i >= 0; i--) if (!IsAlive(l[i])) { Kill(l[i]); l.RemoveAt(i); }
+                                if (l.Count == 0 && k != id) waiting.Remove(k);
+                            }
                         // Distinct IDs are capped at 5000. A list created just for this request is
                         // removed so it does not stay in the directory.
                         if (waiting.Count > 5000) { if (lst.Count == 0) waiting.Remove(id); Kill(c); return; }   // abuse: do not let directory grow
@@ -73,9 +80,9 @@ namespace SolvaTor {
                         }
                     }
                     if (host == null) { Net.WriteLine(s, "NO"); Kill(c); return; }
-                    Net.WriteLine(s, "OK");
+                    try { Net.WriteLine(s, "OK"); } catch { Kill(host); throw; }
                     // The host receives GO only after the viewer has been told OK.
-                    Net.WriteLine(host.GetStream(), "GO");
+                    try { Net.WriteLine(host.GetStream(), "GO"); } catch { Kill(host); throw; }
                     Console.WriteLine(DateTime.Now.ToString("HH:mm:ss") + " oturum eşleşti: " + id);
                     // There is one pump per direction. When either ends, Pump closes both sockets,
                     // which ends the other pump.
