@@ -1057,9 +1057,9 @@ namespace SolvaTor {
                     } catch {}
                 }
                 // Message type 12 tells the viewer it was refused; type 11 below accepts it.
-                if (!approved) { ch.Send(12, null); return; }
+                if (!approved) { ch.Send(Peer.TDeny, null); return; }
                 c.ReceiveTimeout = 0;
-                ch.Send(11, null); // KABUL
+                ch.Send(Peer.TAccept, null); // KABUL
                 // The failure counter restarts only after an approved session, so refused or
                 // timed-out requests do not reset the backoff.
                 fails = 0;
@@ -1099,11 +1099,11 @@ namespace SolvaTor {
             // effect at once.
             peer.Handler = delegate(byte t, byte[] p) {
                 try {
-                    if (t == 2 && !viewOnly) ApplyMouse(p);
-                    else if (t == 3 && !viewOnly) ApplyKey(p);
-                    else if (t == 8 && p.Length > 0) hv.Quality = Math.Max(10, Math.Min(95, (int)p[0]));
-                    else if (t == 10) hv.NeedsFull = true;
-                    else if (t == 16 && !viewOnly && p != null && p.Length >= 8) {
+                    if (t == Peer.TMouse && !viewOnly) ApplyMouse(p);
+                    else if (t == Peer.TKey && !viewOnly) ApplyKey(p);
+                    else if (t == Peer.TQuality && p.Length > 0) hv.Quality = Math.Max(10, Math.Min(95, (int)p[0]));
+                    else if (t == Peer.TReqFull) hv.NeedsFull = true;
+                    else if (t == Peer.TRes && !viewOnly && p != null && p.Length >= 8) {
                         // Width and height come from bytes 0-3 and 4-7 in machine byte order;
                         // shorter payloads are ignored above.
                         int w = BitConverter.ToInt32(p, 0);
@@ -1112,7 +1112,7 @@ namespace SolvaTor {
                         // is not blocked while the display mode switches.
                         ThreadPool.QueueUserWorkItem(delegate { try { ChangeRemoteResolution(peer, w, h); } catch { } });
                     }
-                    else if (t == 9) peer.Close();
+                    else if (t == Peer.TBye) peer.Close();
                 } catch { }
             };
             peer.AllowIncoming = delegate { return !viewOnly; };
@@ -1158,7 +1158,7 @@ namespace SolvaTor {
                     bw.Write(err == null ? (byte)1 : (byte)0);
                     bw.Write(sw); bw.Write(sh); bw.Write(err ?? "");
                     bw.Flush();
-                    peer.Post(17, ms.ToArray());
+                    peer.Post(Peer.TResAck, ms.ToArray());
                 }
             } catch { }
             SetStatus(err == null ? "Uzak çözünürlük: " + sw + " × " + sh : err);
@@ -1207,7 +1207,7 @@ namespace SolvaTor {
                     // 4 sn boşta kalan her istemciye ping (canlılık kontrolü)
                     if ((DateTime.UtcNow - lastKeepalive).TotalSeconds >= 4) {
                         foreach (HostViewer lv in liste) {
-                            try { lv.Peer.Post(18, null); }
+                            try { lv.Peer.Post(Peer.TPing, null); }
                             catch { lv.Peer.Close(); }
                         }
                         // lastKeepalive is also moved forward whenever a frame is sent, so type 18
@@ -1316,7 +1316,7 @@ namespace SolvaTor {
                                         fw.Write(rect.Width); fw.Write(rect.Height);
                                         fw.Write(jpg);
                                         fw.Flush();
-                                        hv.Peer.Ch.Send(1, frame.ToArray());
+                                        hv.Peer.Ch.Send(Peer.TFrame, frame.ToArray());
                                     }
                                     // NeedsFull is cleared only after a successful send; a failed
                                     // send closes that viewer's peer instead.
@@ -1511,7 +1511,7 @@ namespace SolvaTor {
                     throw new Exception("Şifre yanlış veya karşı taraf bağlantıyı kapattı.");
                 }
                 // Type 11 is acceptance; anything else counts as refusal.
-                if (t != 11) throw new Exception("Karşı taraf bağlantıyı reddetti.");
+                if (t != Peer.TAccept) throw new Exception("Karşı taraf bağlantıyı reddetti.");
                 c.ReceiveTimeout = 0;
 
                 Peer peer = new Peer(ch, this, (string s) => { SetStatus(s); });
@@ -1529,7 +1529,7 @@ namespace SolvaTor {
                 }));
 
                 // Başlangıç kalitesini bildir
-                peer.Post(8, new byte[] { 55 });
+                peer.Post(Peer.TQuality, new byte[] { 55 });
                 SetStatus("Bağlandı: " + target);
 
                 peer.Loop(); // bağlantı kapanınca döner

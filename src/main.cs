@@ -98,7 +98,7 @@ namespace SolvaTor
     if(mx>=0 && (mx!=sx||my!=sy)){SendMouse(0,0,mx,my,0);sx=mx;sy=my;}
     // Every 16 ticks is about 240 ms; every 700 ticks is about 10.5 s.
     if((++tick)%16==0) peer.PollClipboard();
-    if(tick%700==0) peer.Post(18,new byte[0]);
+    if(tick%700==0) peer.Post(Peer.TPing,new byte[0]);
     // The "applying" label from AddRes expires after 6 s and falls back to the last frame size. An
     // ack clears resWait earlier.
     if(resWait!=DateTime.MinValue && DateTime.UtcNow>resWait)
@@ -124,7 +124,7 @@ namespace SolvaTor
   void AddQ(ToolStripDropDownButton d,string text,int q)
   {
    ToolStripMenuItem m=new ToolStripMenuItem(text);m.ForeColor=Color.White;
-   m.Click+=delegate{peer.Post(8,new byte[]{(byte)q});};
+   m.Click+=delegate{peer.Post(Peer.TQuality,new byte[]{(byte)q});};
    d.DropDownItems.Add(m);
   }
   void AddRes(ToolStripDropDownButton d,string text,int w,int h)
@@ -133,7 +133,7 @@ namespace SolvaTor
    m.Click+=delegate
    {
     // Two int32s, width then height; 0,0 selects the original resolution.
-    using(MemoryStream ms=new MemoryStream()){BinaryWriter bw=new BinaryWriter(ms);bw.Write(w);bw.Write(h);bw.Flush();peer.Post(16,ms.ToArray());}
+    using(MemoryStream ms=new MemoryStream()){BinaryWriter bw=new BinaryWriter(ms);bw.Write(w);bw.Write(h);bw.Flush();peer.Post(Peer.TRes,ms.ToArray());}
     resInfo.Text="uygulanıyor…";resWait=DateTime.UtcNow.AddSeconds(6);
    };
    d.DropDownItems.Add(m);
@@ -174,7 +174,7 @@ namespace SolvaTor
    MemoryStream ms=new MemoryStream();BinaryWriter bw=new BinaryWriter(ms);
    // 14 bytes: action (0 move, 1 down, 2 up, 3 wheel), button, x, y, wheel delta.
    bw.Write(action);bw.Write((byte)button);bw.Write(x);bw.Write(y);bw.Write(delta);bw.Flush();
-   peer.Post(2,ms.ToArray());
+   peer.Post(Peer.TMouse,ms.ToArray());
   }
   void SendKey(bool isDown,int vk)
   {
@@ -184,7 +184,7 @@ namespace SolvaTor
    if(isDown)down.Add(vk);else down.Remove(vk);
    // One down flag byte, then the key code as an int32.
    byte[] pl=new byte[5];pl[0]=(byte)(isDown?1:0);Buffer.BlockCopy(BitConverter.GetBytes(vk),0,pl,1,4);
-   peer.Post(3,pl);
+   peer.Post(Peer.TKey,pl);
   }
   /// <summary>
   /// Iterates over a copy because SendKey removes from down.
@@ -218,9 +218,9 @@ namespace SolvaTor
 
   public void OnMessage(byte t,byte[] p)
   {
-   if(t==1){DrawFrame(p);return;}
-   if(t==17){ShowResAck(p);return;}
-   if(t==9)
+   if(t==Peer.TFrame){DrawFrame(p);return;}
+   if(t==Peer.TResAck){ShowResAck(p);return;}
+   if(t==Peer.TBye)
    {
     peer.Close();
    }

@@ -61,9 +61,9 @@ namespace SolvaTor.Tests
             Peer hostPeer = null;
             int mode = Handshake(new[] { "123456", null }, "123456", (ch, m) =>
             {
-                ch.Send(11, null);
+                ch.Send(Peer.TAccept, null);
                 hostPeer = new Peer(ch, null, null);
-                hostPeer.Ch.Send(1, new byte[] { 1, 2, 3 });
+                hostPeer.Ch.Send(Peer.TFrame, new byte[] { 1, 2, 3 });
                 hostPeer.SendFileAsync(src);
                 new Thread(hostPeer.Loop) { IsBackground = true }.Start();
             }, out SecureChannel viewer);
@@ -73,7 +73,7 @@ namespace SolvaTor.Tests
             var got = new ManualResetEventSlim();
             byte[] frame = null;
             var peer = new Peer(viewer, null, null);
-            peer.Handler = (t, p) => { if (t == 1) { frame = p; got.Set(); } };
+            peer.Handler = (t, p) => { if (t == Peer.TFrame) { frame = p; got.Set(); } };
             new Thread(peer.Loop) { IsBackground = true }.Start();
             Assert.True(got.Wait(5000));
             Assert.Equal(new byte[] { 1, 2, 3 }, frame);
@@ -89,7 +89,7 @@ namespace SolvaTor.Tests
         [Fact]
         public void RefusedAndWrongPassword()
         {
-            Handshake(new[] { "123456", null }, "123456", (ch, m) => ch.Send(12, null), out SecureChannel viewer);
+            Handshake(new[] { "123456", null }, "123456", (ch, m) => ch.Send(Peer.TDeny, null), out SecureChannel viewer);
             Assert.Equal(12, viewer.Receive(out byte[] none));
 
             int mode = Handshake(new[] { "123456", null }, "654321", (ch, m) => { }, out viewer);
@@ -146,7 +146,7 @@ namespace SolvaTor.Tests
             var (h, v) = Pair();
             var ts = new TamperStream(v.GetStream());
             var host = new SecureChannel(h.GetStream());
-            var t = new Thread(() => { host.HostHandshake(new[] { "123456" }); host.Send(1, new byte[40]); });
+            var t = new Thread(() => { host.HostHandshake(new[] { "123456" }); host.Send(Peer.TFrame, new byte[40]); });
             t.Start();
             var viewer = new SecureChannel(ts);
             Assert.True(viewer.ViewerHandshake("123456"));
