@@ -268,7 +268,7 @@ namespace SolvaTor {
             Label lblLocal = new Label(); lblLocal.Text = LocalIps(); lblLocal.AutoSize = true;
             lblLocal.MaximumSize = new Size(Brand.S(190), 0);
             Row(host, "Yerel IP", lblLocal);
-            txtRelay = Field("relay.example:7771");
+            txtRelay = Field(Brand.DefaultRelay);
             // Relay slots read relayAddr on every dial, so an edited address is used from the next one.
             txtRelay.TextChanged += delegate { relayAddr = txtRelay.Text.Trim(); };
 
@@ -835,7 +835,7 @@ namespace SolvaTor {
                 bool alive = WaitForAgent(30);
                 if (!alive) {
                     try {
-                        using (ServiceController sc = new ServiceController("solvaTorSvc")) {
+                        using (ServiceController sc = new ServiceController(AgentService.Name)) {
                             if (sc.Status != ServiceControllerStatus.Running) sc.Start();
                         }
                     } catch { }
