@@ -50,10 +50,10 @@ namespace SolvaTor
             bottom.Padding = new Padding(Brand.S(10), Brand.S(10), Brand.S(10), 0);
             var row = new FlowLayoutPanel();
             row.Dock = DockStyle.Fill;
-            var bSel = Brand.MakeButton("Seç", (char)0xE73E, 0, 85);
-            var bNew = Brand.MakeButton("Yeni", (char)0xE710, 1, 85);
-            var bEdit = Brand.MakeButton("Düzenle", (char)0xE70F, 1, 105);
-            var bDel = Brand.MakeButton("Sil", (char)0xE74D, 2, 80);
+            var bSel = Brand.MakeButton("Seç", '\uE73E', 0, 85);
+            var bNew = Brand.MakeButton("Yeni", '\uE710', 1, 85);
+            var bEdit = Brand.MakeButton("Düzenle", '\uE70F', 1, 105);
+            var bDel = Brand.MakeButton("Sil", '\uE74D', 2, 80);
             bSel.Click += (s, e) => Choose();
             bNew.Click += (s, e) => AddNew();
             bEdit.Click += (s, e) => EditSel();

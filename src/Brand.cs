@@ -268,7 +268,7 @@ namespace SolvaTor {
                     using (Bitmap bmp = new Bitmap(new MemoryStream(b))) {
                         // GetHicon creates a separate icon handle, so the icon stays usable after
                         // the bitmap is disposed at the end of the using block.
-                        IntPtr h = bmp.GetHicon(); AppIcon = Icon.FromHandle(h);
+                        AppIcon = Icon.FromHandle(bmp.GetHicon());
                     }
                 }
             } catch { AppIcon = null; }

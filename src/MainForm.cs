@@ -955,8 +955,7 @@ namespace SolvaTor {
                 // Accept errors while sharing are retried after half a second; after StopShare
                 // they end the loop.
                 try { c = listener.AcceptTcpClient(); } catch { if (!sharing) break; Thread.Sleep(500); continue; }
-                var cc = c;
-                new Thread(() => HandleIncoming(cc, null)) { IsBackground = true }.Start();
+                new Thread(() => HandleIncoming(c, null)) { IsBackground = true }.Start();
             }
         }
 
@@ -1033,14 +1032,12 @@ namespace SolvaTor {
                 // Onayı tek sıralayıcı kuyruk üzerinden al (çok sayıda eşzamanlı
                 // talepte tekmeler/modal pencere birikmesin).
                 bool approved = unattended;
-                string whoCopy = who;
                 // The view-only state is captured when the request arrives, so the dialog shows
                 // the mode in force at that moment.
-                bool vo = viewOnly;
                 if (!unattended) {
                     ApprovalRequest ar = new ApprovalRequest();
-                    ar.Who = whoCopy;
-                    ar.ViewOnly = vo;
+                    ar.Who = who;
+                    ar.ViewOnly = viewOnly;
                     try {
                         // Approval dialogs are queued on the UI thread. If the form can no longer
                         // take the call, the request is refused at once instead of waiting out the
@@ -1120,12 +1117,11 @@ namespace SolvaTor {
             // hostViaRelay stays set while any viewer is connected; HostEnded clears it only once
             // the count reaches zero.
             hostViaRelay = hostViaRelay || viaRelay;
-            string whoCopy = hv.Who;
             BeginInvoke((MethodInvoker)(() => {
                 int n = ViewerCount;
-                Text = "solvaTor  —  ● UZAKTAN BAĞLANTI AKTİF (" + whoCopy + ")";
+                Text = "solvaTor  —  ● UZAKTAN BAĞLANTI AKTİF (" + hv.Who + ")";
                 statusBar.BackColor = Brand.Danger;
-                lblStatus.Text = n + " izleyici bağlı" + (n > 1 ? "  — son: " + whoCopy : ": " + whoCopy)
+                lblStatus.Text = n + " izleyici bağlı" + (n > 1 ? "  — son: " + hv.Who : ": " + hv.Who)
                     + (viewOnly ? "  (sadece izleme)" : "");
                 btnKick.Enabled = true;
             }));
@@ -1519,11 +1515,10 @@ namespace SolvaTor {
                 activeViewer = peer;
                 activeViewerViaRelay = viaRelay;
                 ViewerForm vf = null;
-                string title = target;
                 // Invoke rather than BeginInvoke, so the handler is attached and vf is set before
                 // the loop below starts receiving.
                 Invoke((MethodInvoker)(() => {
-                    vf = new ViewerForm(peer, title);
+                    vf = new ViewerForm(peer, target);
                     peer.Handler = vf.OnMessage;
                     vf.Show();
                 }));

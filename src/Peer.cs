@@ -140,11 +140,10 @@ namespace SolvaTor {
                     // Text over 2,000,000 bytes is ignored and gets no ack, so the sender resends
                     // it and then gives up.
                     if (p.Length > 2000000) return;
-                    string ct = Encoding.UTF8.GetString(p);
                     // The clipboard may be busy: try writing on the UI thread now (waits up to 2.5 s)
                     // and keep retrying on each poll until it succeeds; success is acknowledged to the sender.
-                    pendingIncoming = ct;
-                    try { InvokeWait(new MethodInvoker(RetryIncomingClip)); } catch { }
+                    pendingIncoming = Encoding.UTF8.GetString(p);
+                    try { InvokeWait(RetryIncomingClip); } catch { }
                     break;
                 case TClipAck:
                     // The ack must be exactly the 8 bytes of a ulong hash. An ack for an older
@@ -347,8 +346,7 @@ namespace SolvaTor {
                 lastIncomingWriteAt = DateTime.UtcNow;
                 // The ack carries the hash of the text that was written. The sender compares it
                 // with its waitingAck.
-                byte[] ack = BitConverter.GetBytes(ClipHash(ct));
-                Post(TClipAck, ack);
+                Post(TClipAck, BitConverter.GetBytes(ClipHash(ct)));
                 try { AgentService.Log("clip: gelen metin panoya yazıldı (" + ct.Length + " karakter)"); } catch { }
             }
         }
