@@ -284,10 +284,10 @@ namespace SolvaTor {
             curPw = txtPw.Text;
             txtPw.TextChanged += delegate { curPw = txtPw.Text; };
             txtPw.ReadOnly = true; txtPw.BackColor = Color.White;
-            Button bGen = Brand.MakeMiniButton('\uE8C8', "Kopyala");
-            bGen.Click += delegate { CopyText(txtPw.Text, "Şifre panoya kopyalandı."); };
-            tip.SetToolTip(bGen, "Şifreyi kopyala");
-            Row(host, "Şifre", WithButton(txtPw, bGen));
+            Button bCopyPw = Brand.MakeMiniButton('\uE8C8', "Kopyala");
+            bCopyPw.Click += delegate { CopyText(txtPw.Text, "Şifre panoya kopyalandı."); };
+            tip.SetToolTip(bCopyPw, "Şifreyi kopyala");
+            Row(host, "Şifre", WithButton(txtPw, bCopyPw));
 
             Settings.LoadUnattended();
             FlowLayoutPanel f1 = Flow();
@@ -922,7 +922,7 @@ namespace SolvaTor {
             // non-empty.
             relayEnabled = License.AllowRelay(out why);
             if (relayAddr.Length > 0 && relayId.Length > 0) {
-                new Thread(RelayHostLoop) { IsBackground = true }.Start();
+                new Thread(StartRelaySlots) { IsBackground = true }.Start();
             }
             if (lblShareState != null) { lblShareState.Text = "● Paylaşıma hazır"; lblShareState.ForeColor = Brand.Green; }
             if (relayEnabled) SetStatus("Paylaşım açık. Doğrudan: IP:" + numPort.Value + (relayAddr.Length > 0 ? "   Relay ID: " + relayId : ""));
@@ -960,7 +960,7 @@ namespace SolvaTor {
         }
 
         // Relay'e birkaç bekleyen slot açık tut (bağlantı isteği gelince eşleşir)
-        private void RelayHostLoop() {
+        private void StartRelaySlots() {
             for (int i = 0; i < RelaySlots; i++)
                 new Thread(RelaySlotLoop) { IsBackground = true, Name = "solvaTor-RelaySlot" + i }.Start();
         }
