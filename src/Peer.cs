@@ -11,23 +11,23 @@ namespace SolvaTor {
     // Full peer: sends own clipboard/files, receives remote ones. T* constants are wire types.
     internal sealed class Peer {
         public const byte TFrame = 1;      // image bytes          -> show
-        public const byte TMouse = 2;      // JSON mouse           -> send only
-        public const byte TKey = 3;        // JSON key             -> send only
+        public const byte TMouse = 2;      // mouse event          -> send only
+        public const byte TKey = 3;        // key event            -> send only
         public const byte TClip = 4;       // text clipboard       -> set local
         public const byte TFBegin = 5;     // file meta            -> open target file
         public const byte TFChunk = 6;     // file bytes
         public const byte TFEnd = 7;       // file complete        -> tell user
-        public const byte TQuality = 8;    // int quality request  -> adjust
+        public const byte TQuality = 8;    // quality byte         -> adjust
         public const byte TBye = 9;
         public const byte TReqFull = 10;   // request full frame     -> keyframe
-        public const byte TAccept = 11;    // viewer   -> agent  : kabul et
-        public const byte TDeny = 12;      // viewer   -> agent  : reddet
+        public const byte TAccept = 11;    // host     -> viewer : kabul et
+        public const byte TDeny = 12;      // host     -> viewer : reddet
         public const byte TCFBegin = 13;   // files in clipboard -> meta: count + (name,size)*
         public const byte TCFChunk = 14;   // file bytes of clipboard files
         public const byte TCFEnd = 15;
-        public const byte TRes = 16;       // int requested max dimension    -> resolution
-        public const byte TResAck = 17;    // int actual dim + host display rectangle -> resolution ack
-        public const byte TPing = 18;      // UTF8 ping id, loss control
+        public const byte TRes = 16;       // int width, int height (0,0 original) -> resolution
+        public const byte TResAck = 17;    // ok byte, int width, int height, error text -> resolution ack
+        public const byte TPing = 18;      // keep-alive, no payload
         public const byte TClipAck = 19;   // ulong clipboard hash -> remote wrote the text
 
         /// <summary>

@@ -6,7 +6,7 @@ using System.Text;
 namespace SolvaTor
 {
     // Gorsel-yonetici ile yonetici-ajan arasindaki her TCP baglantisi bundan gecer.
-    // El sikisma: PBKDF2-SHA256 --> AES-256 + HMAC-SHA256 (encrypt-then-MAC) anahtarlari, sayaclarla.
+    // El sikisma: PBKDF2-SHA1 --> AES-256 + HMAC-SHA256 (encrypt-then-MAC) anahtarlari, sayaclarla.
     internal sealed class SecureChannel : IDisposable
     {
         private readonly Stream s;
