@@ -19,6 +19,8 @@ namespace SolvaTor {
             catch { return false; }   // closed or bad socket
         }
         static void Kill(TcpClient c) { try { c.Close(); } catch { } }
+        // Closes and drops the dead connections in a waiting list.
+        static void Prune(List<TcpClient> l) { for (int i = l.Count - 1; i >= 0; i--) if (!IsAlive(l[i])) { Kill(l[i]); l.RemoveAt(i); } }
 
         public static void Run(int port) {
             var lis = new TcpListener(IPAddress.Any, port);
@@ -49,12 +51,12 @@ namespace SolvaTor {
                         if (!waiting.TryGetValue(id, out lst)) { lst = new List<TcpClient>(); waiting[id] = lst; }
                         // Dead hosts are pruned here and when a viewer looks up this ID; the other
                         // IDs are swept only when the directory reaches its cap.
-                        for (int i = lst.Count - 1; i >= 0; i--) if (!IsAlive(lst[i])) { Kill(lst[i]); lst.RemoveAt(i); }   // drop dead connections
+                        Prune(lst);   // drop dead connections
                         if (lst.Count >= MaxSlotsPerId) { Net.WriteLine(s, "FULL"); Kill(c); return; }   // too many waiting for this ID
                         if (waiting.Count > 5000)
                             foreach (var k in new List<string>(waiting.Keys)) {
                                 var l = waiting[k];
-                                for (int i = l.Count - 1; i >= 0; i--) if (!IsAlive(l[i])) { Kill(l[i]); l.RemoveAt(i); }
+                                Prune(l);
                                 if (l.Count == 0 && k != id) waiting.Remove(k);
                             }
                         // Distinct IDs are capped at 5000. A list created just for this request is
